@@ -1,0 +1,10 @@
+using System;
+
+[Serializable]
+public class OutcoreSettings
+{
+    /// <summary>
+    /// Language code for the localization setting.
+    /// </summary>
+    public string languageCode;
+}
