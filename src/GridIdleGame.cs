@@ -512,7 +512,7 @@ public class GridIdleGame : MonoBehaviour {
         if (_scriptGameRunner.scriptsRunningAmount > 0) {
             do {
                 yield return null;
-            } while (_scriptGameRunner.commandsPhase != JintGameRunner.CommandsPhase.returned);
+            } while (_scriptGameRunner.commandsPhase != JintGameRunner.CommandsPhase.finishedReturning);
         } else {
             _scriptGameRunner.SetPhaseAsFinishedReturning();
         }

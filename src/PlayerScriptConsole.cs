@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using DefaultNamespace;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;

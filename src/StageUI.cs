@@ -89,7 +89,7 @@ public class StageUI : MonoBehaviour
 
         for (int i = 0; i < _purchaseableUpgradesUI.Count; i++)
         {
-            UpgradeUI.State targetState = isStageLocked ? UpgradeUI.State.locked : stageProgressionState.activatedUpgradesIndices.Contains(i) ? UpgradeUI.State.activated : UpgradeUI.State.unlocked;
+            UpgradeUI.State targetState = isStageLocked ? UpgradeUI.State.locked : stageProgressionState.activatedUpgradesIndices.Contains(i) ? UpgradeUI.State.purchased : UpgradeUI.State.available;
             _purchaseableUpgradesUI[i].RefreshState(targetState);
         }
     }
