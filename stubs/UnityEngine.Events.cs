@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 
 namespace UnityEngine.Events
 {
@@ -64,7 +65,7 @@ namespace UnityEngine.Events
                     }
                     catch (TargetInvocationException e)
                     {
-                        throw e.InnerException;
+                        ExceptionDispatchInfo.Capture(e.InnerException).Throw();
                     }
                 }
             }
@@ -121,6 +122,8 @@ namespace UnityEditor.Events
         public static void AddPersistentListener<T0>(UnityEvent<T0> unityEvent, UnityAction<T0> call) => unityEvent.AddPersistentCall(call, null);
 
         public static void AddPersistentListener<T0, T1>(UnityEvent<T0, T1> unityEvent, UnityAction<T0, T1> call) => unityEvent.AddPersistentCall(call, null);
+
+        public static void AddBoolPersistentListener(UnityEventBase unityEvent, UnityAction<bool> call, bool argument) => unityEvent.AddPersistentCall(call, new object[] { argument });
 
         public static void AddIntPersistentListener(UnityEventBase unityEvent, UnityAction<int> call, int argument) => unityEvent.AddPersistentCall(call, new object[] { argument });
     }

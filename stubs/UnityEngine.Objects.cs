@@ -138,10 +138,13 @@ namespace UnityEngine
 
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
 
+        /// <summary>
+        /// The object itself is always searched; its children unless they, or one on the way down
+        /// to them, are inactive.
+        /// </summary>
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
-            return transform.SelfAndDescendants()
-                .Where(t => includeInactive || t.gameObject.activeInHierarchy)
+            return transform.SelfAndDescendants(t => includeInactive || t.gameObject._activeSelf)
                 .SelectMany(t => t.gameObject._components.OfType<T>())
                 .ToArray();
         }
@@ -346,14 +349,17 @@ namespace UnityEngine
             localEulerAngles += eulers;
         }
 
-        internal IEnumerable<Transform> SelfAndDescendants()
+        internal IEnumerable<Transform> SelfAndDescendants(Func<Transform, bool> descendInto = null)
         {
             yield return this;
             foreach (var child in _children.ToList())
             {
-                foreach (var descendant in child.SelfAndDescendants())
+                if (descendInto == null || descendInto(child))
                 {
-                    yield return descendant;
+                    foreach (var descendant in child.SelfAndDescendants(descendInto))
+                    {
+                        yield return descendant;
+                    }
                 }
             }
         }
