@@ -76,7 +76,7 @@ public class GridIdleGame : MonoBehaviour {
 
     public string scriptsFolderAddress {
         get {
-            return Path.Combine(Application.dataPath, "StreamingAssets", "Scripts");
+            return Path.Combine(Application.dataPath, "StreamingAssets", "scripts");
         }
     }
 
@@ -1137,9 +1137,7 @@ public class GridIdleGame : MonoBehaviour {
         return Path.Combine(Application.dataPath, "StreamingAssets", "scripts");
     }
     private static string GetWorkerFilePath(int i) {
-        // The file is "Worker" with a capital W, while RunGame passes "worker"; on case-sensitive
-        // file systems these name different files.
-        return Path.Combine(Application.dataPath, "StreamingAssets", "scripts", "Worker" + (i + 1) + ".txt");
+        return Path.Combine(Application.dataPath, "StreamingAssets", "scripts", "worker" + (i + 1) + ".txt");
     }
 
     public void RegenerateMissingWorkerFiles() {

@@ -57,7 +57,7 @@ public class JintGameRunner : MonoBehaviour
 			voidInt,
 		}
 
-		object[] _parameters;
+		System.Collections.Concurrent.ConcurrentDictionary<int, object[]> _parameters = new System.Collections.Concurrent.ConcurrentDictionary<int, object[]>();
 		FunctionType _functionType;
 
 		public void Initialize(string name, Action<int> callback)
@@ -92,9 +92,7 @@ public class JintGameRunner : MonoBehaviour
 				case FunctionType.voidNoParams:
 					scriptThread.engine.SetValue(name, new Func<Object>(() =>
 					{
-						// _parameters is one field per Function, not per call, so concurrent calls
-						// of the same function from two scripts share it.
-						_parameters = null;
+						_parameters[scriptThread.threadIndex] = null;
 
 						return onFunctionCallack(this, scriptThread.threadIndex);
 					}));
@@ -102,7 +100,7 @@ public class JintGameRunner : MonoBehaviour
 				case FunctionType.voidString:
 					scriptThread.engine.SetValue(name, new Func<string, Object>((stringParam) =>
 					{
-						_parameters = new object[] { stringParam };
+						_parameters[scriptThread.threadIndex] = new object[] { stringParam };
 
 						return onFunctionCallack(this, scriptThread.threadIndex);
 					}));
@@ -110,7 +108,7 @@ public class JintGameRunner : MonoBehaviour
 				case FunctionType.voidInt:
 					scriptThread.engine.SetValue(name, new Func<int, Object>((intParam) =>
 					{
-						_parameters = new object[] { intParam };
+						_parameters[scriptThread.threadIndex] = new object[] { intParam };
 
 						return onFunctionCallack(this, scriptThread.threadIndex);
 					}));
@@ -126,10 +124,10 @@ public class JintGameRunner : MonoBehaviour
 					voidNoParamsCallback(threadIndex);
 					break;
 				case FunctionType.voidString:
-					voidStringCallback(threadIndex, _parameters[0] as string);
+					voidStringCallback(threadIndex, _parameters[threadIndex][0] as string);
 					break;
 				case FunctionType.voidInt:
-					voidIntCallback(threadIndex, (int)_parameters[0]);
+					voidIntCallback(threadIndex, (int)_parameters[threadIndex][0]);
 					break;
 			}
 		}
@@ -509,6 +507,17 @@ public class JintGameRunner : MonoBehaviour
 			{
 				scriptThread.isRunning=false;
 				_runningScripts.Remove(scriptThread);
+				// The others count against _runningScripts, so a script that ends mid-step leaves the
+				// count: its return already counted, or the others' commands may all be queued.
+				if (commandsPhase == CommandsPhase.returning)
+				{
+					_currentCommandExecutingThreadIndex--;
+				}
+				else if (commandsPhase == CommandsPhase.running && _runningScripts.Count > 0 && _currentCommandExecutingThreadIndex >= _runningScripts.Count)
+				{
+					commandsPhase = CommandsPhase.waitingToReturn;
+					_currentCommandExecutingThreadIndex = 0;
+				}
 				_finishingScripts.Enqueue(scriptThread);
 			}
 		}

@@ -101,6 +101,21 @@ namespace UnityEngine
         public static bool GetMouseButton(int button) => _buttons[button];
         public static bool GetMouseButtonDown(int button) => _buttonsDown[button];
 
+        static readonly List<KeyCode> _keysForOneFrame = new List<KeyCode>();
+        static readonly List<int> _buttonsForOneFrame = new List<int>();
+
+        internal static void PressForOneFrame(KeyCode key)
+        {
+            SetKey(key, true);
+            _keysForOneFrame.Add(key);
+        }
+
+        internal static void PressForOneFrame(int button)
+        {
+            SetMouseButton(button, true);
+            _buttonsForOneFrame.Add(button);
+        }
+
         internal static void SetKey(KeyCode key, bool held)
         {
             if (held && _keys.Add(key))
@@ -121,6 +136,10 @@ namespace UnityEngine
 
         internal static void EndFrame()
         {
+            _keysForOneFrame.ForEach(k => _keys.Remove(k));
+            _buttonsForOneFrame.ForEach(b => _buttons[b] = false);
+            _keysForOneFrame.Clear();
+            _buttonsForOneFrame.Clear();
             _keysDown.Clear();
             Array.Clear(_buttonsDown, 0, _buttonsDown.Length);
             mouseScrollDelta = Vector2.zero;
