@@ -19,7 +19,7 @@ namespace UnityEngine
             "press|hold|release [B]  press for one frame, hold or release mouse button B (0 left, 1 right)\n" +
             "scroll D            scroll the wheel by D\n" +
             "type NAME TEXT      type TEXT into the input field named NAME\n" +
-            "menu TYPE ITEM      run the [ContextMenu] item ITEM of the component TYPE\n" +
+            "menu [OBJECT:]TYPE ITEM  run the [ContextMenu] item ITEM of the component TYPE (on OBJECT)\n" +
             "look                print every text on screen\n" +
             "wait SECONDS        let the game run before the next command\n" +
             "quit";
@@ -109,9 +109,14 @@ namespace UnityEngine
             }
         }
 
-        static void RunMenuItem(string typeName, string item)
+        /// <summary>
+        /// The component is named by its type, or by its object's name and its type: Object:Type.
+        /// </summary>
+        static void RunMenuItem(string name, string item)
         {
-            var component = Object.FindObjectsOfType<MonoBehaviour>(true).First(c => c.GetType().Name == typeName);
+            var typeName = name.Split(':').Last();
+            var component = Object.FindObjectsOfType<MonoBehaviour>(true)
+                .First(c => c.GetType().Name == typeName && (!name.Contains(":") || c.name == name.Split(':')[0]));
             var method = component.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
                 .First(m => m.GetCustomAttributes<ContextMenu>().Any(a => a.menuItem == item));
             method.Invoke(component, null);

@@ -1,0 +1,54 @@
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+public class SettingsTests
+{
+    [Fact]
+    public void TheSettingsFileChoosesTheLanguageEmptyCellsFallBackToEnglishAndTextsFollowAChange()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "grididle-" + System.Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(folder, "save", "Outcore"));
+        File.WriteAllText(Path.Combine(folder, "save", "Outcore", "help.me"), "{\"languageCode\":\"pt-BR\"}");
+        using (var scene = new GameScene(folder))
+        {
+            Assert.Equal("Fase #1", scene.Text("StageText"));
+            Assert.Equal("Moedas: 0", scene.Text("CoinsText"));
+            Assert.Equal("Jogar", scene.Text("PlayButton/Label"));
+            Assert.Equal("Loja", scene.Text("StoreButton/Label"));
+            var localization = Object.FindObjectsOfType<LocalizationManager>(false).Single();
+            Assert.Equal("ConsoleLog(\"text\"); prints to the worker's console, shown with the worker's toggle.", localization.GetTranslation("ConsoleTutorial"));
+
+            localization.SetLanguage("en-US");
+            FrameLoop.Frame();
+            Assert.Equal("Stage #1", scene.Text("StageText"));
+            Assert.Equal("Play", scene.Text("PlayButton/Label"));
+            Assert.Equal("Store", scene.Text("StoreButton/Label"));
+        }
+    }
+
+    [Fact]
+    public void SoundTogglesAreSavedAndTheNextStartShowsAndAppliesThem()
+    {
+        var first = new GameScene();
+        var audio = Object.FindObjectsOfType<AudioManager>(false).Single();
+        Assert.Equal((1f, 1f), (audio.musicVolumeMultiplier, audio.SFXVolumeMultiplier));
+        first.Do("click MusicToggle");
+        first.Do("click SfxToggle");
+        Assert.Equal((0f, 0f), (audio.musicVolumeMultiplier, audio.SFXVolumeMultiplier));
+        first.Close(true);
+
+        using (var scene = new GameScene(first.folder))
+        {
+            audio = Object.FindObjectsOfType<AudioManager>(false).Single();
+            Assert.Equal((0f, 0f), (audio.musicVolumeMultiplier, audio.SFXVolumeMultiplier));
+            var toggles = Object.FindObjectsOfType<UnityEngine.UI.Toggle>(false);
+            Assert.False(toggles.Single(t => t.name == "MusicToggle").isOn);
+            Assert.False(toggles.Single(t => t.name == "SfxToggle").isOn);
+            scene.Do("click SfxToggle");
+            Assert.Equal(0.5f, audio.SFXVolumeMultiplier);
+        }
+    }
+}
