@@ -11,5 +11,6 @@ public class PlayerLivesBonusDataObject : UpgradeDataObjectBase
 
         // Each unlock adds exactly one extra life to the current game data.
         game.currentGameData.extraLives++;
+        game.outcoreCommunicationManager.SendLivesIncreasedMessage(bonus);
     }
 }

@@ -70,6 +70,7 @@ public class StoreManager : MonoBehaviour
                 currentlySelectedUpgrade = upgradeUI;
                 currentlySelectedUpgradeStage = iterator;
                 currentlySelectedUpgradeIndex = upgradeIndex;
+                _eventMessenger.InvokeEvent("upgradeSelected");
 
                 BuyCurrentlySelectedUpgrade();
             });
