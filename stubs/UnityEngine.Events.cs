@@ -48,8 +48,6 @@ namespace UnityEngine.Events
 
         protected void RemoveDelegate(Delegate call) => _listeners.Remove(call);
 
-        public void RemoveAllListeners() => _listeners.Clear();
-
         /// <summary>
         /// Persistent listeners first, then those added at run time.
         /// </summary>

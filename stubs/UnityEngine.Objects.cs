@@ -86,8 +86,6 @@ namespace UnityEngine
 
         public Transform transform { get; }
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name, params Type[] components) : this(name, true, components) { }
 
         internal GameObject(string name, bool activeSelf, params Type[] components)
@@ -301,7 +299,7 @@ namespace UnityEngine
         }
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         Transform _parent;
         internal readonly List<Transform> _children = new List<Transform>();
@@ -363,8 +361,6 @@ namespace UnityEngine
                 }
             }
         }
-
-        public IEnumerator GetEnumerator() => _children.ToList().GetEnumerator();
     }
 
     public class RectTransform : Transform
