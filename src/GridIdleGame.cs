@@ -810,11 +810,16 @@ public class GridIdleGame : MonoBehaviour {
                     // The data tiles, the characters list, the physical tiles and gridPosition are
                     // all updated together; these four must agree, since other commands find a
                     // worker through characters[index] and then read the tile.
-                    currentStageData.tiles[gridObjectData.gridPosition.x, gridObjectData.gridPosition.y].character = null;
+                    var oldTile = currentStageData.tiles[gridObjectData.gridPosition.x, gridObjectData.gridPosition.y];
+                    if (oldTile.character == gridObjectData) {
+                        oldTile.character = null;
+                    }
                     newTile.character = gridObjectData;
                     currentStageData.characters[characterIndex] = newPosition;
 
-                    physicalTile.character = null;
+                    if (physicalTile.character == character) {
+                        physicalTile.character = null;
+                    }
                     newPhysicalTile.character = character;
 
                     gridObjectData.gridPosition = newPosition;

@@ -33,6 +33,21 @@ public class StageTests
     }
 
     [Fact]
+    public void WorkersInALineFollowOneAnother()
+    {
+        using (var scene = new GameScene())
+        {
+            scene.LoadStage(7, 1, (x, y) => 0, "worker 0 0 right", "worker 1 0 right", "worker 2 0 right", "worker 3 0 right");
+            var script = "MoveForward();\nMoveForward();\nMoveForward();";
+            scene.WriteScripts(script, script, script, script);
+            scene.Play();
+
+            Assert.Equal(new[] { new Vector2Int(3, 0), new Vector2Int(4, 0), new Vector2Int(5, 0), new Vector2Int(6, 0) }, scene.game.currentStageData.characters);
+            Assert.Equal("Restart", scene.Text("PlayButton/Label"));
+        }
+    }
+
+    [Fact]
     public void CoinsArePickedUpToTheInventoryLimitAndUnloadedAtTheBaseUpToTheStageMaximum()
     {
         using (var scene = new GameScene())
