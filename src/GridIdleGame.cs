@@ -533,6 +533,7 @@ public class GridIdleGame : MonoBehaviour {
 
     public void ClearStage() {
         playState = PlayState.notReadyToPlay;
+        locks = 0;
         physicalStage.DestroyStage();
     }
 

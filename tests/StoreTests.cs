@@ -69,6 +69,25 @@ public class StoreTests
         }
     }
 
+    [Fact]
+    public void ARunEndsOnTheNextStageBoughtWhileAWorkerUnloads()
+    {
+        using (var scene = new GameScene())
+        {
+            scene.WriteScripts("MoveForward();\nMoveForward();\nMoveForward();");
+            scene.Do("click PlayButton");
+            Assert.True(FrameLoop.RunUntil(() => scene.game.locks > 0, 10), "no worker unloaded");
+            scene.Do("key LeftShift Backspace");
+            scene.Do("click StoreButton");
+            scene.Do("click PurchaseButton 2");
+            scene.WaitUntilReady();
+            Assert.Equal("Stage #2", scene.Text("StageText"));
+
+            scene.Play();
+            Assert.Equal("Restart", scene.Text("PlayButton/Label"));
+        }
+    }
+
     static GameObject Image() => Object.FindObjectsOfType<UnityEngine.UI.Image>(true).Single(i => i.name == "TutorialImage").gameObject;
 
     [Fact]
