@@ -380,10 +380,10 @@ public class GridIdleGame : MonoBehaviour {
         for (int i = 0; i < scriptPaths.Length; i++) {
             scriptPaths[i] = "worker" + (i + 1) + ".txt";
         }
+        onStageRunStarted.Invoke();
         _scriptGameRunner.RunGame(scriptPaths, AnalyzeScript);
         physicalStage.InvokeSimulationStarted();
 
-        onStageRunStarted.Invoke();
         _eventMessenger.InvokeEvent("sessionStarted");
 
         StartCoroutine(OnGameUpdate());
