@@ -4,7 +4,6 @@ using TMPro;
 using UnityEngine.UI;
 using Zenject;
 using System;
-using System.Diagnostics;
 using Debug = UnityEngine.Debug;
 
 public class GameUI : MonoBehaviour
@@ -120,7 +119,7 @@ public class GameUI : MonoBehaviour
 
     public void OnScriptsButtonPressed()
     {
-        Process.Start(_gridIdleGame.scriptsFolderAddress);
+        Application.OpenURL(_gridIdleGame.scriptsFolderAddress);
     }
 
     public void OnSaveLoaded()

@@ -1,3 +1,5 @@
+using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -44,7 +46,23 @@ public class StartTests
 
             Assert.Equal((1280, 720), (Screen.width, Screen.height));
 
-            Assert.True(File.Exists(Path.Combine(scene.game.scriptsFolderAddress, "worker1.txt")));
+            // A recording opener in place of the desktop's.
+            var opened = Path.Combine(scene.folder, "opened");
+            File.WriteAllText(Path.Combine(scene.folder, "xdg-open"), "#!/bin/sh\necho \"$1\" > " + opened + "\n");
+            Process.Start("chmod", "+x " + Path.Combine(scene.folder, "xdg-open")).WaitForExit();
+            var path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", scene.folder + ":" + path);
+            try
+            {
+                scene.Do("click ScriptsButton");
+                Assert.True(FrameLoop.RunUntil(() => File.Exists(opened) && File.ReadAllText(opened).Length > 0, 5), "the opener was not called");
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
+            Assert.Equal(scene.game.scriptsFolderAddress, File.ReadAllText(opened).Trim());
+            Assert.True(File.Exists(Path.Combine(File.ReadAllText(opened).Trim(), "worker1.txt")));
         }
     }
 }
