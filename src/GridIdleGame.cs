@@ -689,8 +689,8 @@ public class GridIdleGame : MonoBehaviour {
 
     /// <summary>
     /// Throws from the character's tile into the tile it faces. Fails, logging "ThrowItem -
-    /// failed", when the target holds a non-walkable building or already a collectable, or when the
-    /// slot index is outside the held items.
+    /// failed", when the target is outside the grid, holds a non-walkable building or already a
+    /// collectable, or when the slot index is outside the held items.
     /// </summary>
     void ThrowItem(int characterIndex, int inventorySlotIndex) {
         var characterPos = currentStageData.characters[characterIndex];
@@ -716,8 +716,10 @@ public class GridIdleGame : MonoBehaviour {
                 throw new System.NotImplementedException();
         }
 
-        // The target is indexed without a bounds check, so a worker facing the grid edge needs the
-        // target to be inside the tiles array.
+        if (targetTilePos.x < 0 || targetTilePos.x >= currentStageData.tiles.GetLength(0) || targetTilePos.y < 0 || targetTilePos.y >= currentStageData.tiles.GetLength(1)) {
+            onConsoleMessage.Invoke("ThrowItem - failed", characterIndex);
+            return;
+        }
         var targetTile = currentStageData.tiles[targetTilePos.x, targetTilePos.y];
 
         if (targetTile.buildingData != null) {

@@ -41,6 +41,21 @@ public class ScriptRunTests
     }
 
     [Fact]
+    public void AThrowOutOfTheGridFails()
+    {
+        using (var scene = new GameScene())
+        {
+            scene.LoadStage(2, 1, (x, y) => 0, "worker 0 0 right", "coin 1 0");
+            scene.Unlock("ThrowItem");
+            scene.WriteScripts("MoveForward();\nThrowItem(0);\n");
+            scene.Play();
+
+            Assert.Equal("MoveForward | ThrowItem - failed |  | Worker #1 finished running", scene.console);
+            Assert.Equal("Restart", scene.Text("PlayButton/Label"));
+        }
+    }
+
+    [Fact]
     public void ACommandNotBoughtStopsEveryScript()
     {
         using (var scene = new GameScene())
