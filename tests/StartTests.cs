@@ -48,8 +48,9 @@ public class StartTests
 
             // A recording opener in place of the desktop's.
             var opened = Path.Combine(scene.folder, "opened");
-            File.WriteAllText(Path.Combine(scene.folder, "xdg-open"), "#!/bin/sh\necho \"$1\" > " + opened + "\n");
-            Process.Start("chmod", "+x " + Path.Combine(scene.folder, "xdg-open")).WaitForExit();
+            var opener = Path.Combine(scene.folder, "xdg-open");
+            File.WriteAllText(opener, "#!/bin/sh\necho \"$1\" > " + opened + "\n");
+            Process.Start("chmod", "+x " + opener).WaitForExit();
             var path = Environment.GetEnvironmentVariable("PATH");
             Environment.SetEnvironmentVariable("PATH", scene.folder + ":" + path);
             try
@@ -61,8 +62,9 @@ public class StartTests
             {
                 Environment.SetEnvironmentVariable("PATH", path);
             }
-            Assert.Equal(scene.game.scriptsFolderAddress, File.ReadAllText(opened).Trim());
-            Assert.True(File.Exists(Path.Combine(File.ReadAllText(opened).Trim(), "worker1.txt")));
+            var openedFolder = File.ReadAllText(opened).Trim();
+            Assert.Equal(scene.game.scriptsFolderAddress, openedFolder);
+            Assert.True(File.Exists(Path.Combine(openedFolder, "worker1.txt")));
         }
     }
 }
