@@ -32,7 +32,7 @@ public class CoinCondensor : TileBuilding
     private int _stepsLeftUntilCondensed;
     private int _coinsHeld;
     private Vector3 _originalRendererScale;
-    private Transform[] _coins;
+    private List<Transform> _coins = new List<Transform>();
 
     private AudioManager.Channel _condenseSFXChannel;
 
@@ -48,9 +48,6 @@ public class CoinCondensor : TileBuilding
     private void Awake()
     {
         _originalRendererScale = rendererGameObject.transform.localScale;
-        // Each held coin's graphic is stored at its arrival index. coinsNeededToCondense must be
-        // set before Awake, and coinPositions needs at least that many slots.
-        _coins = new Transform[coinsNeededToCondense];
     }
 
     private void OnDestroy()
@@ -137,17 +134,17 @@ public class CoinCondensor : TileBuilding
         {
             if (_coinsHeld >= coinsNeededToCondense)
             {
-                // Coins above the threshold carry over to the next cycle.
+                // Coins above the threshold carry over to the next cycle, and so do their graphics.
                 _coinsHeld -= coinsNeededToCondense;
                 _stepsLeftUntilCondensed = amountOfStepsToCondense;
                 state = State.condensing;
                 GetComponentInChildren<Animator>().Play(condenseAnimationName);
 
-                for (int i = 0; i < _coins.Length; i++)
+                for (int i = 0; i < coinsNeededToCondense; i++)
                 {
                     Destroy(_coins[i].gameObject);
-                    _coins[i] = null;
                 }
+                _coins.RemoveRange(0, coinsNeededToCondense);
 
                 _condenseSFXChannel = _audioManager.CreateNewChannel(_condenseLoopSFX, true, true, false);
                 _condenseSFXChannel.audioSource.loop = true;
@@ -209,7 +206,9 @@ public class CoinCondensor : TileBuilding
         }
 
         Transform coin = Instantiate(prefab, rendererGameObject.transform);
-        _coins[index] = coin;
+        // Graphics are kept in arrival order, so the first coinsNeededToCondense of them are the
+        // ones a condense uses.
+        _coins.Add(coin);
 
         // Hidden until its staggered start time.
         coin.gameObject.SetActive(false);
@@ -226,7 +225,8 @@ public class CoinCondensor : TileBuilding
             // Unity's null check skips a graphic that has already been destroyed.
             if (coin != null)
             {
-                coin.parent = coinPositions[index];
+                // A coin carried over to the next cycle takes the slot it keeps there.
+                coin.parent = coinPositions[index % coinsNeededToCondense];
                 coin.transform.localPosition = Vector3.zero;
                 coin.transform.localScale = new Vector3(0.65f, 0.65f, 0.65f);
             }
