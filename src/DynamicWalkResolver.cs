@@ -100,11 +100,14 @@ public class DynamicWalkResolver : IStepProcessor
                 continue;
             }
 
+            worker.successfullyWalked = false;
             worker.failReason = FailReason.CompetingForTheSameTime;
         }
         
-        // Second pass: failed movers return to their old tile, winners commit, so the first pass
-        // reads a consistent grid.
+        // Second pass: failed movers return to their old tile. A worker sent back blocks whoever
+        // was moving onto that tile, so the moves left are settled again before the winners
+        // commit; the first pass always reads a consistent grid.
+        bool anyWorkerSentBack = false;
         foreach ((int _, Worker worker) in _workers)
         {
             if (worker.oldPosition == worker.newPosition)
@@ -117,11 +120,19 @@ public class DynamicWalkResolver : IStepProcessor
                 _dynamicGrid[worker.oldPosition.x, worker.oldPosition.y].workers.Add(worker);
                 _dynamicGrid[worker.newPosition.x, worker.newPosition.y].workers.Remove(worker);
                 worker.newPosition = worker.oldPosition;
+                anyWorkerSentBack = true;
             }
-            else
-            {
-                worker.oldPosition = worker.newPosition;
-            }
+        }
+
+        if (anyWorkerSentBack)
+        {
+            ((IStepProcessor)this).BeforeWorkerStepStart();
+            return;
+        }
+
+        foreach ((int _, Worker worker) in _workers)
+        {
+            worker.oldPosition = worker.newPosition;
         }
     }
 

@@ -25,11 +25,13 @@ public class WalkRulesTests
     [Fact]
     public void TwoWorkersIntoOneTileBothFail()
     {
-        var (resolver, step) = Resolver(new Vector2Int(0, 0), new Vector2Int(2, 0));
-        Step(step, resolver, (0, new Vector2Int(1, 0)), (1, new Vector2Int(1, 0)));
+        var (resolver, step) = Resolver(new Vector2Int(0, 0), new Vector2Int(2, 0), new Vector2Int(3, 0));
+        // Worker 2 follows worker 1, who stays, so it stays too.
+        Step(step, resolver, (0, new Vector2Int(1, 0)), (1, new Vector2Int(1, 0)), (2, new Vector2Int(2, 0)));
 
         Assert.Equal((false, DynamicWalkResolver.FailReason.CompetingForTheSameTime), resolver.DidWorkerSuccesfullyWalk(0));
         Assert.Equal((false, DynamicWalkResolver.FailReason.CompetingForTheSameTime), resolver.DidWorkerSuccesfullyWalk(1));
+        Assert.False(resolver.DidWorkerSuccesfullyWalk(2).successful);
     }
 
     [Fact]
