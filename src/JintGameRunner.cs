@@ -315,10 +315,13 @@ public class JintGameRunner : MonoBehaviour
 
 		// Finished scripts are reported stepTime later, so the last command's animation can play
 		// first.
-		while (_finishingScripts.Count > 0)
+		lock (_mutex)
 		{
-			Script scriptThread = _finishingScripts.Dequeue();
-			StartCoroutine(InvokeScriptFinished(scriptThread.threadIndex));
+			while (_finishingScripts.Count > 0)
+			{
+				Script scriptThread = _finishingScripts.Dequeue();
+				StartCoroutine(InvokeScriptFinished(scriptThread.threadIndex));
+			}
 		}
 
 		lock (_mutex)
@@ -434,10 +437,9 @@ public class JintGameRunner : MonoBehaviour
 		lock (_mutex)
 		{
 			var scriptThread = new Script();
-			// Uses _runningScripts.Count. Scripts that have already finished have left that list,
-			// so an index could repeat if a script ends before the next one is created; RunGame
-			// creates all of them in one pass.
-			scriptThread.threadIndex = _runningScripts.Count;
+			// Uses _scripts.Count, which finished scripts never leave, so the index is the script's
+			// position in scriptNames even when an earlier script has already ended.
+			scriptThread.threadIndex = _scripts.Count;
 			string scriptPathName = Application.streamingAssetsPath + "/scripts/" + scriptName;
 			string scriptString = File.ReadAllText(scriptPathName);
 		
@@ -594,10 +596,13 @@ public class JintGameRunner : MonoBehaviour
 
 	private void ExecuteCommandLoop()
 	{
-		while (_commandsQueue.Count > 0)
+		lock (_mutex)
 		{
-			(Function function, Script scriptThread) commandAndScriptThread = _commandsQueue.Dequeue();
-			commandAndScriptThread.function.InvokeFunction(commandAndScriptThread.scriptThread.threadIndex);
+			while (_commandsQueue.Count > 0)
+			{
+				(Function function, Script scriptThread) commandAndScriptThread = _commandsQueue.Dequeue();
+				commandAndScriptThread.function.InvokeFunction(commandAndScriptThread.scriptThread.threadIndex);
+			}
 		}
 	}
 

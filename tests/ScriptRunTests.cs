@@ -102,6 +102,16 @@ public class ScriptRunTests
             Assert.Equal(new[] { "#1", "#2" }, scene.Look().Split('\n').Where(l => l.Contains("WorkerToggle")).Select(l => l.Split(' ').Last()));
             scene.Do("click WorkerToggle 1");
             Assert.StartsWith("first", scene.console);
+
+            // Scripts that end at once keep their indices, so a later script still logs to its own worker.
+            for (int run = 0; run < 3; run++)
+            {
+                scene.LoadStage(4, 1, (x, y) => 0, "worker 0 0 up", "worker 1 0 up", "worker 2 0 up", "worker 3 0 up");
+                scene.WriteScripts("", "", "", "ConsoleLog('fourth');");
+                scene.Play();
+                scene.Do("click WorkerToggle 4");
+                Assert.StartsWith("fourth", scene.console);
+            }
         }
     }
 }
