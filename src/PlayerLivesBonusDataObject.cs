@@ -9,8 +9,8 @@ public class PlayerLivesBonusDataObject : UpgradeDataObjectBase
     {
         base.Unlock(game);
 
-        // Each unlock adds exactly one extra life to the current game data.
-        game.currentGameData.extraLives++;
+        // Each unlock adds bonus extra lives to the current game data.
+        game.currentGameData.extraLives += bonus;
         game.outcoreCommunicationManager.SendLivesIncreasedMessage(bonus);
     }
 }

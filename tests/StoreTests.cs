@@ -53,10 +53,11 @@ public class StoreTests
                 next.WaitUntilReady();
                 next.Do("click StoreButton");
                 FrameLoop.RunFor(0.5f);
+                next.game.progressionDataObject.stageData.SelectMany(s => s.purchaseableUpgrades).OfType<PlayerLivesBonusDataObject>().Single().bonus = 2;
                 next.Do("click PurchaseButton 11");
                 next.Do("click PurchaseButton 12");
                 Assert.Equal(0.4f, next.game.stepTime, 3);
-                Assert.Equal(1, next.game.currentGameData.extraLives);
+                Assert.Equal(2, next.game.currentGameData.extraLives);
 
                 next.Do("click PurchaseButton 8");
                 next.WaitUntilReady();
