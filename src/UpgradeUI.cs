@@ -97,9 +97,8 @@ public class UpgradeUI : MonoBehaviour
     { 
         _title.text = upgradeData.localizedName ? _localizationManager.GetTranslation(upgradeData.displayName) : upgradeData.displayName;
         _descriptionText.text = upgradeData.localizedDescription ? _localizationManager.GetTranslation(upgradeData.description) : upgradeData.description;
-        // Rewrites the purchase label, so a language change on a purchased card replaces
-        // "Purchased" with the price text.
-        _purchaseText.text = $"{upgradeData.price}\n{_localizationManager.GetTranslation("Purchase")}";
+        // A purchased card keeps its "Purchased" label; the others show the price.
+        _purchaseText.text = _state == State.purchased ? _localizationManager.GetTranslation("Purchased") : $"{upgradeData.price}\n{_localizationManager.GetTranslation("Purchase")}";
         _title.insertHyphens = _localizationManager.currentLanguage.languageConfig.useHyphens;
         _descriptionText.insertHyphens = _localizationManager.currentLanguage.languageConfig.useHyphens;
         _purchaseText.insertHyphens = _localizationManager.currentLanguage.languageConfig.useHyphens;
@@ -150,6 +149,11 @@ public class UpgradeUI : MonoBehaviour
             _lockedIcon.gameObject.SetActive(false);
             _purchaseText.gameObject.SetActive(true);
             _purchaseButton.enabled = true;
+            // Undoes the locked state's gray frames and darkened texts.
+            GetComponent<Image>().color = Color.white;
+            _title.transform.parent.GetComponent<Image>().color = Color.white;
+            _title.color = _originalTitleColor;
+            _descriptionText.color = _originalDescriptionColor;
         }
     }
 

@@ -40,6 +40,9 @@ public class DataRulesTests
             FrameLoop.Frame();
             Assert.Equal((2, GridIdleGame.PlayState.notReadyToPlay), (scene.game.currentGameData.progressData.stageIndex, scene.game.playState));
             Assert.Empty(Object.FindObjectsOfType<Character>(false));
+            // The next coins refresh the store: the new stage's cards are no longer gray.
+            scene.Do("key LeftShift Backspace");
+            Assert.DoesNotContain(Object.FindObjectsOfType<UpgradeUI>(true), card => card.upgradeData?.stageIndex == 2 && card.GetComponent<UnityEngine.UI.Image>().color.Equals(Color.gray));
 
             scene.LoadStage(3);
             FrameLoop.Frame();

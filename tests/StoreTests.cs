@@ -22,6 +22,8 @@ public class StoreTests
             FrameLoop.RunFor(0.5f);
             Assert.Equal(new[] { "Stage #1", "Stage #2", "Stage #3" }, scene.Look().Split('\n').Where(l => l.Contains("StageCard(Clone)/Title")).Select(l => l.Split(' ').Last().Insert(0, "Stage ")));
             Assert.Equal(new[] { "MoveForward command", "Purchased", "Next stage", "2 | Purchase", "Next stage", "TurnRight command" }, Cards(scene).Take(6));
+            Object.FindObjectsOfType<LocalizationManager>(false).Single().SetLanguage("en-US");
+            Assert.Equal("Purchased", Cards(scene)[1]);
             scene.Do("click PurchaseButton 2");
             Assert.Equal(0u, progress.collectedCoins);
 
