@@ -81,6 +81,12 @@ public class LocalizationManager : MonoBehaviour
 								string key = grid[languageConfig.keyRowIndex, i];
 								string translation = grid[languageConfig.translationRowIndex, i];
 
+								// A blank line, such as the one a closing newline leaves, has no key.
+								if (string.IsNullOrEmpty(key))
+								{
+									continue;
+								}
+
 								language.translationsDictionary.Add(key, translation);
 							}
 						}

@@ -21,6 +21,12 @@ public class SettingsTests
             var localization = Object.FindObjectsOfType<LocalizationManager>(false).Single();
             Assert.Equal("ConsoleLog(\"text\"); prints to the worker's console, shown with the worker's toggle.", localization.GetTranslation("ConsoleTutorial"));
 
+            // A blank line and a closing newline in a translation file are passed over.
+            File.AppendAllText(Path.Combine(Application.streamingAssetsPath, "Localization", "pt-BR", "Translations.csv"), "\n\nAfterBlankLine,Depois\n");
+            var reloaded = new GameObject("Reloaded").AddComponent<LocalizationManager>();
+            reloaded.Initialize();
+            Assert.Equal("Depois", reloaded.GetTranslation("AfterBlankLine"));
+
             localization.SetLanguage("en-US");
             FrameLoop.Frame();
             Assert.Equal("Stage #1", scene.Text("StageText"));
