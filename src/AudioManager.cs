@@ -41,23 +41,23 @@ public class AudioManager : MonoBehaviour
                 _audioManager.StopCoroutine(_fadeCoroutine);
                 _fadeCoroutine = null;
             }
+            DOTween.Kill(this);
             _fadeCoroutine = _audioManager.StartCoroutine(_FadeVolume(volume, time, onComplete));
         }
 
         /// <summary>
-        /// The tween reads audioSource.volume as its start but writes baseVolume, so with a
-        /// multiplier other than 1 the start is already scaled. The handle is cleared before the
-        /// wait, so a later FadeVolume cannot stop the pending onComplete.
+        /// The tween runs baseVolume to volume and applies the multiplier on every write. It is
+        /// tagged with the channel, so a later FadeVolume kills it.
         /// </summary>
         IEnumerator _FadeVolume(float volume, float time, Action onComplete)
         {
             if (time > 0)
             {
-                DOTween.To(() => audioSource.volume, value =>
+                DOTween.To(() => baseVolume, value =>
                 {
                     baseVolume = value;
                     UpdateCurrentVolume();
-                }, volume, time);
+                }, volume, time).SetId(this);
             }
             else
             {
@@ -181,8 +181,9 @@ public class AudioManager : MonoBehaviour
         {
             _musicPlayer.Stop();
         }
-        // Stops any running music fade or crossfade tweened with this id before a new one begins.
-        DOTween.Kill(this);
+        // Completes any running music fade or crossfade tweened with this id before a new one
+        // begins, so an old crossfade player ends silent.
+        DOTween.Kill(this, true);
         if (crossFadeTime > 0)
         {
             // Swaps the two players: the old one fades out under the crossfade name while the
@@ -219,9 +220,8 @@ public class AudioManager : MonoBehaviour
 
     public void PlaySoundOneShot(AudioClip clip, float volume = 1)
     {
-        // Scaled once by the SFX multiplier here; _soundPlayer.volume holds the same multiplier,
-        // so one-shots end up scaled by it squared.
-        _soundPlayer.PlayOneShot(clip, volume * _SFXVolumeMultiplier);
+        // _soundPlayer.volume holds the SFX multiplier, so one-shots are scaled by it once.
+        _soundPlayer.PlayOneShot(clip, volume);
     }
 
     public Channel CreateNewChannel(AudioClip audioClip, bool isSFX, bool autoPlay = true, bool destroyAfterClipLength = false)
@@ -341,9 +341,12 @@ public class AudioManager : MonoBehaviour
     {
         while (_pausedChannels.Count > 0)
         {
-            // A channel destroyed while paused leaves a destroyed source here.
+            // A channel destroyed while paused leaves a destroyed source here, which is skipped.
             var channelSource = _pausedChannels.Dequeue().audioSource;
-            channelSource.UnPause();
+            if (channelSource != null)
+            {
+                channelSource.UnPause();
+            }
         }
     }
 }

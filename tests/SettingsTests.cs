@@ -41,6 +41,17 @@ public class SettingsTests
         var first = new GameScene();
         var audio = Object.FindObjectsOfType<AudioManager>(false).Single();
         Assert.Equal((1f, 1f), (audio.musicVolumeMultiplier, audio.SFXVolumeMultiplier));
+
+        // A second fade replaces the first; a crossfade cut short by a plain change leaves the old player silent.
+        var channel = audio.CreateNewChannel(new AudioClip("Loop", 5f), false);
+        channel.FadeVolume(0.2f, 1f);
+        audio.ChangeMusic(new AudioClip("Next", 5f), 1f, 1f);
+        FrameLoop.RunFor(0.3f);
+        channel.FadeVolume(1f, 0.3f);
+        audio.ChangeMusic(new AudioClip("Last", 5f));
+        FrameLoop.RunFor(1f);
+        Assert.Equal(1f, channel.baseVolume);
+        Assert.Equal(0f, Object.FindObjectsOfType<AudioSource>(true).Single(s => s.name == "Crossfade music").volume);
         first.Do("click MusicToggle");
         first.Do("click SfxToggle");
         Assert.Equal((0f, 0f), (audio.musicVolumeMultiplier, audio.SFXVolumeMultiplier));
