@@ -59,7 +59,7 @@ public class TileButton : TileBuilding
 
     public override void OnCharacterExitedFinishedTile()
     {
-        base.OnCharacterExitedStartedTile();
+        base.OnCharacterExitedFinishedTile();
 
         _spriteRenderer.sprite = unpressedSprite;
     }
