@@ -49,8 +49,8 @@ public class PhysicalStage : MonoBehaviour
         var entranceDelaySum = stageEntranceTime / stageData.tiles.Length;
         var x = stageData.tiles.GetLength(0);
         var y = stageData.tiles.GetLength(1);
-        // Flipped once per row and once per tile, so colours form a checkerboard even when the row
-        // width is even.
+        // Set from the row's parity at each row start and flipped once per tile, so colours form a
+        // checkerboard whatever the row width.
         var useAlternativeMaterial = true;
         var cornerDelay = 0f;
 
@@ -58,7 +58,7 @@ public class PhysicalStage : MonoBehaviour
 
         for (var j = 0; j < y; j++)
         {
-            useAlternativeMaterial = !useAlternativeMaterial;
+            useAlternativeMaterial = j % 2 != 0;
 
             for (var i = 0; i < x; i++)
             {
