@@ -66,9 +66,10 @@ public class Character : GridObject
     /// </summary>
     private void CleanupAnimations()
     {
-        // Kills tweens targeted at this object and every id-tagged walk, idle and rotate tween, so
-        // a new animation never fights an old one on the same transform.
-        DOTween.Kill(this);
+        // Completes the tweens targeted at this worker's transform, such as a move, and kills every
+        // id-tagged walk, idle and rotate tween, so a new animation never fights an old one on the
+        // same transform.
+        DOTween.Kill(transform, true);
         DOTween.Kill(_idleAnimationId);
         DOTween.Kill(_walkAnimationId);
         DOTween.Kill(_rotateAnimationId);
