@@ -80,9 +80,8 @@ public class TutorialsDatabase : MonoBehaviour
     
     private void SortTutorials()
     {
-        // Lower priority sorts first; equal priorities never return 0, so their relative order is
-        // unspecified.
-        visibleTutorials.Sort((tutorial1, tutorial2) => tutorial1.priority < tutorial2.priority ? -1 : 1);
+        // Lower priority sorts first; the relative order of equal priorities is unspecified.
+        visibleTutorials.Sort((tutorial1, tutorial2) => tutorial1.priority.CompareTo(tutorial2.priority));
     }
     
     public Tutorial GetVisibleTutorialByID(string id)
