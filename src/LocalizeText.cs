@@ -50,7 +50,7 @@ public class LocalizeText : MonoBehaviour
 
 	private void OnDisable()
 	{
-		_localizationService.onLocalizationRefreshLate.RemoveListener(ApplyTranslation);
+		_localizationService?.onLocalizationRefreshLate.RemoveListener(ApplyTranslation);
 	}
 
 	public void ApplyTranslation()
