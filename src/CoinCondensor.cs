@@ -109,8 +109,9 @@ public class CoinCondensor : TileBuilding
             if (collectorTile.character == null)
                 continue;
 
-            //exit if character is not walking onto tile
-            if(collectorTile.character is Character character && character.isMoving == false)
+            //exit if character is not walking onto tile, unless the collector's lock waits for the
+            //coins it still holds
+            if(collectorTile.character is Character character && character.isMoving == false && pair.Item2.shouldLock == false)
                 continue;
 
 

@@ -94,12 +94,12 @@ public class StageTests
             Assert.True(FrameLoop.RunUntil(() => scene.game.playState != GridIdleGame.PlayState.playing, 10));
             Assert.Equal("Coins: 15", scene.Text("CoinsText"));
 
-            // Three coins in one step: one carries over and, with the next coin, makes a second red coin.
+            // Three coins in one step: one carries over and, with the coin the first worker still
+            // holds when its script ends, makes a second condense.
             scene.LoadStage(9, 3, (x, y) => 0, "condensor 4 1", "collector 3 1", "collector 5 1", "collector 4 0", "redSpawner 4 2",
                 "coin 1 1", "coin 2 1", "coin 7 1", "coin 2 0", "worker 0 1 right", "worker 1 0 right", "worker 8 1 left");
             var threeMoves = "MoveForward();\nMoveForward();\nMoveForward();\n";
-            scene.WriteScripts(threeMoves + "TurnRight();\nTurnRight();\nMoveForward();\nTurnLeft();\nTurnLeft();\nMoveForward();\nDoNothing();\nDoNothing();\n", threeMoves, threeMoves);
-            scene.Unlock("DoNothing");
+            scene.WriteScripts(threeMoves, threeMoves, threeMoves);
             scene.Play();
             Assert.Equal(GridIdleGame.PlayState.finishedPlaying, scene.game.playState);
             Assert.Equal("redCoin", scene.game.currentStageData.tiles[4, 2].collectableData.id);
