@@ -227,7 +227,7 @@ public class GridIdleGame : MonoBehaviour {
         /// Returns the up to four orthogonal neighbours inside the grid; corner tiles yield two,
         /// edge tiles three.
         /// </summary>
-        public List<Vector2Int> GetAlignedTimesAround(Vector2Int tilePosition) {
+        public List<Vector2Int> GetAlignedTilesAround(Vector2Int tilePosition) {
             List<Vector2Int> adjacent = new List<Vector2Int>();
 
             Vector2Int pos = new Vector2Int(tilePosition.x + 1, tilePosition.y);

@@ -87,7 +87,7 @@ public class Tile : MonoBehaviour
     void SetZoneBorders()
     {
         //Gather positions around me
-        var positionsAroundMe = _stageData.GetAlignedTimesAround(tilePosition);
+        var positionsAroundMe = _stageData.GetAlignedTilesAround(tilePosition);
 
         //Check if me and my neighbors belong to a different zone
         var myTile = _stageData.tiles[tilePosition.x, tilePosition.y];
