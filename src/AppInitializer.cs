@@ -8,7 +8,7 @@ public class AppInitializer : MonoBehaviour
     [SerializeField] private StatsTracker _statsTracker;
     [SerializeField] private AudioManager _audioManager;
     [SerializeField] private LocalizationManager _localizationManager;
-    private Vector2Int targetResoluton;
+    private Vector2Int targetResolution;
 
     void Start()
     {
@@ -21,16 +21,16 @@ public class AppInitializer : MonoBehaviour
         // Grows DOTween's pools up front to 3125 tweeners and 50 sequences so a burst of tweens
         // doesn't trigger runtime resizing.
         DOTween.SetTweensCapacity(3125, 50);
-        targetResoluton = new Vector2Int(1280, 720);
+        targetResolution = new Vector2Int(1280, 720);
     }
 
     void Update()
     {
         // Only resets when both width and height differ, so a window that changes just one
         // dimension is left as it is.
-        if (Screen.width != targetResoluton.x && Screen.height != targetResoluton.y)
+        if (Screen.width != targetResolution.x && Screen.height != targetResolution.y)
         {
-            Screen.SetResolution(targetResoluton.x, targetResoluton.y, false);
+            Screen.SetResolution(targetResolution.x, targetResolution.y, false);
         }
     }
 }

@@ -293,7 +293,7 @@ public class AudioManager : MonoBehaviour
         }
     }
 
-    public void FadeVMusicVolume(float volume, float time)
+    public void FadeMusicVolume(float volume, float time)
     {
         if (time > 0)
         {

@@ -59,7 +59,7 @@ public class DynamicWalkResolver : IStepProcessor
         _dynamicGrid[newPosition.x, newPosition.y].workers.Add(worker);
     }
 
-    public (bool successful, FailReason failReason) DidWorkerSuccesfullyWalk(int workerIndex)
+    public (bool successful, FailReason failReason) DidWorkerSuccessfullyWalk(int workerIndex)
     {
         return (_workers[workerIndex].successfullyWalked, _workers[workerIndex].failReason);
     }

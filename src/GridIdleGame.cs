@@ -29,7 +29,7 @@ public class GridIdleGame : MonoBehaviour {
 
     private List<IStepProcessor> _stepProcessors = new List<IStepProcessor>();
     private Dictionary<string, GridObject> _buildableObjectsByID = new Dictionary<string, GridObject>();
-    private Queue<Action> _preapareWorkerStepQueue = new Queue<Action>();
+    private Queue<Action> _prepareWorkerStepQueue = new Queue<Action>();
     private Queue<Action> _workerBeforeStepQueue = new Queue<Action>();
     private Queue<Action> _workerAfterStep = new Queue<Action>();
 
@@ -457,7 +457,7 @@ public class GridIdleGame : MonoBehaviour {
 
         // These queues are cleared here because an aborted run can leave callbacks queued; without
         // clearing, they would fire at the start of the next run against a reloaded stage.
-        _preapareWorkerStepQueue.Clear();
+        _prepareWorkerStepQueue.Clear();
         _workerBeforeStepQueue.Clear();
         _workerAfterStep.Clear();
 
@@ -480,7 +480,7 @@ public class GridIdleGame : MonoBehaviour {
         }
 
         //Prepare step
-        ExecuteActionQueue(_preapareWorkerStepQueue);
+        ExecuteActionQueue(_prepareWorkerStepQueue);
 
         //Step start
         foreach (var stepProcessor in _stepProcessors) {
@@ -608,7 +608,7 @@ public class GridIdleGame : MonoBehaviour {
     }
 
     public void ExecuteOnPrepareStep(Action callback) {
-        _preapareWorkerStepQueue.Enqueue(callback);
+        _prepareWorkerStepQueue.Enqueue(callback);
     }
 
     public void ExecuteOnStepStart(Action callback) {
@@ -802,7 +802,7 @@ public class GridIdleGame : MonoBehaviour {
             // canWalk is only known once every worker's new position is registered, which is why
             // this runs in the step-start queue rather than immediately.
             ExecuteOnStepStart(() => {
-                var result = dynamicWalkResolver.DidWorkerSuccesfullyWalk(characterIndex);
+                var result = dynamicWalkResolver.DidWorkerSuccessfullyWalk(characterIndex);
                 canWalk = result.Item1;
 
                 if (canWalk) {

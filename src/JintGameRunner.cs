@@ -82,10 +82,10 @@ public class JintGameRunner : MonoBehaviour
 		}
 
 		/// <summary>
-		/// Every call from the script blocks inside onFunctionCallack until the game lets the
+		/// Every call from the script blocks inside onFunctionCallback until the game lets the
 		/// command return, so a script never runs ahead of the step.
 		/// </summary>
-		public void RegisterFunctionToEngine(Script scriptThread, Func<Function, int, Object> onFunctionCallack)
+		public void RegisterFunctionToEngine(Script scriptThread, Func<Function, int, Object> onFunctionCallback)
 		{
 			switch (_functionType)
 			{
@@ -94,7 +94,7 @@ public class JintGameRunner : MonoBehaviour
 					{
 						_parameters[scriptThread.threadIndex] = null;
 
-						return onFunctionCallack(this, scriptThread.threadIndex);
+						return onFunctionCallback(this, scriptThread.threadIndex);
 					}));
 					break;
 				case FunctionType.voidString:
@@ -102,7 +102,7 @@ public class JintGameRunner : MonoBehaviour
 					{
 						_parameters[scriptThread.threadIndex] = new object[] { stringParam };
 
-						return onFunctionCallack(this, scriptThread.threadIndex);
+						return onFunctionCallback(this, scriptThread.threadIndex);
 					}));
 					break;
 				case FunctionType.voidInt:
@@ -110,7 +110,7 @@ public class JintGameRunner : MonoBehaviour
 					{
 						_parameters[scriptThread.threadIndex] = new object[] { intParam };
 
-						return onFunctionCallack(this, scriptThread.threadIndex);
+						return onFunctionCallback(this, scriptThread.threadIndex);
 					}));
 					break;
 			}

@@ -206,10 +206,10 @@ public class StageBuilder : MonoBehaviour
             stageData.RemoveGridObjectAndReturnData(gridObjectData);
             gridIdleGame.physicalStage.RemoveAllGridObjectAtTile(gridObjectData.gridPosition);
 
-            foreach (Vector2Int addititnalPos in gridObjectData.additionalPositions)
+            foreach (Vector2Int additionalPosition in gridObjectData.additionalPositions)
             {
-                Vector2Int poss = gridObjectData.gridPosition + addititnalPos;
-                Tile tile = gridIdleGame.physicalStage.tiles[poss.x, poss.y];
+                Vector2Int coveredPosition = gridObjectData.gridPosition + additionalPosition;
+                Tile tile = gridIdleGame.physicalStage.tiles[coveredPosition.x, coveredPosition.y];
 
                 if (gridObjectData.objectType == GridObjectData.ObjectType.building)
                 {
@@ -295,8 +295,8 @@ public class StageBuilder : MonoBehaviour
         // it from any covered tile. Only buildings are linked this way.
         foreach (Vector2Int additionalPosition in data.additionalPositions)
         {
-            Vector2Int poss = gridPosition + additionalPosition;
-            Tile tile = physicalStage.tiles[poss.x, poss.y];
+            Vector2Int coveredPosition = gridPosition + additionalPosition;
+            Tile tile = physicalStage.tiles[coveredPosition.x, coveredPosition.y];
 
             if (data.objectType == GridObjectData.ObjectType.building)
             {

@@ -29,9 +29,9 @@ public class WalkRulesTests
         // Worker 2 follows worker 1, who stays, so it stays too.
         Step(step, resolver, (0, new Vector2Int(1, 0)), (1, new Vector2Int(1, 0)), (2, new Vector2Int(2, 0)));
 
-        Assert.Equal((false, DynamicWalkResolver.FailReason.CompetingForTheSameTime), resolver.DidWorkerSuccesfullyWalk(0));
-        Assert.Equal((false, DynamicWalkResolver.FailReason.CompetingForTheSameTime), resolver.DidWorkerSuccesfullyWalk(1));
-        Assert.False(resolver.DidWorkerSuccesfullyWalk(2).successful);
+        Assert.Equal((false, DynamicWalkResolver.FailReason.CompetingForTheSameTime), resolver.DidWorkerSuccessfullyWalk(0));
+        Assert.Equal((false, DynamicWalkResolver.FailReason.CompetingForTheSameTime), resolver.DidWorkerSuccessfullyWalk(1));
+        Assert.False(resolver.DidWorkerSuccessfullyWalk(2).successful);
     }
 
     [Fact]
@@ -40,8 +40,8 @@ public class WalkRulesTests
         var (resolver, step) = Resolver(new Vector2Int(1, 1), new Vector2Int(2, 1));
         Step(step, resolver, (0, new Vector2Int(2, 1)), (1, new Vector2Int(1, 1)));
 
-        Assert.Equal((false, DynamicWalkResolver.FailReason.crossedTiles), resolver.DidWorkerSuccesfullyWalk(0));
-        Assert.Equal((false, DynamicWalkResolver.FailReason.crossedTiles), resolver.DidWorkerSuccesfullyWalk(1));
+        Assert.Equal((false, DynamicWalkResolver.FailReason.crossedTiles), resolver.DidWorkerSuccessfullyWalk(0));
+        Assert.Equal((false, DynamicWalkResolver.FailReason.crossedTiles), resolver.DidWorkerSuccessfullyWalk(1));
     }
 
     [Fact]
@@ -50,14 +50,14 @@ public class WalkRulesTests
         var (resolver, step) = Resolver(new Vector2Int(0, 0), new Vector2Int(1, 0), new Vector2Int(3, 3));
         // Worker 0 follows worker 1, who leaves; worker 2 stays put.
         Step(step, resolver, (0, new Vector2Int(1, 0)), (1, new Vector2Int(2, 0)));
-        Assert.True(resolver.DidWorkerSuccesfullyWalk(0).successful);
-        Assert.True(resolver.DidWorkerSuccesfullyWalk(1).successful);
-        Assert.False(resolver.DidWorkerSuccesfullyWalk(2).successful);
+        Assert.True(resolver.DidWorkerSuccessfullyWalk(0).successful);
+        Assert.True(resolver.DidWorkerSuccessfullyWalk(1).successful);
+        Assert.False(resolver.DidWorkerSuccessfullyWalk(2).successful);
 
         // Walking onto a worker that stands still fails, and the mover is back on its tile.
         Step(step, resolver, (0, new Vector2Int(2, 0)));
-        Assert.False(resolver.DidWorkerSuccesfullyWalk(0).successful);
+        Assert.False(resolver.DidWorkerSuccessfullyWalk(0).successful);
         Step(step, resolver, (0, new Vector2Int(1, 1)));
-        Assert.True(resolver.DidWorkerSuccesfullyWalk(0).successful);
+        Assert.True(resolver.DidWorkerSuccessfullyWalk(0).successful);
     }
 }
