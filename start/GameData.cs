@@ -24,7 +24,7 @@ public static class GameData
                 NextStage(3),
                 Command("TurnRight", 1, Tutorial("Turning", "TurningTutorial", 2, true)),
                 Command("ConsoleLog", 0, Tutorial("Console", "ConsoleTutorial", 3, false)),
-                Upgrade<WorkerCoinCountDatabject>("BiggerInventory", 2),
+                Upgrade<WorkerCoinCountDataObject>("BiggerInventory", 2),
                 Command("TurnLeft", 1)),
             Stage(100,
                 new[] { "MoveForward();\n", "MoveForward();\n" },

@@ -1,7 +1,7 @@
 using UnityEngine;
 
 [CreateAssetMenu(fileName = "Worker coin count upgrade data", menuName = "Game data/Worker coin count upgrade data")]
-public class WorkerCoinCountDatabject : UpgradeDataObjectBase
+public class WorkerCoinCountDataObject : UpgradeDataObjectBase
 {
     public override void Unlock(GridIdleGame game)
     {
