@@ -543,8 +543,8 @@ public class GridIdleGame : MonoBehaviour {
 
         var filename = index.ToString() + ".txt";
 
-        var json = JsonConvert.DeserializeObject<StageData>(File.ReadAllText(Path.Combine(Application.streamingAssetsPath, "stages", filename)));
-        LoadStageData(json, onComplete);
+        var stageData = JsonConvert.DeserializeObject<StageData>(File.ReadAllText(Path.Combine(Application.streamingAssetsPath, "stages", filename)));
+        LoadStageData(stageData, onComplete);
     }
 
     //Create a different load stage overload and not overwrite this one so we can test levels based on the json object

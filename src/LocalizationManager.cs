@@ -125,10 +125,10 @@ public class LocalizationManager : MonoBehaviour
 
 	public string GetTranslation(string key)
 	{
-		Dictionary<string,string> _loadedTranslations = currentLanguage.translationsDictionary;
-		if (_loadedTranslations.ContainsKey(key))
+		Dictionary<string,string> loadedTranslations = currentLanguage.translationsDictionary;
+		if (loadedTranslations.ContainsKey(key))
 		{
-			var translation = _loadedTranslations[key];
+			var translation = loadedTranslations[key];
 
 			if (string.IsNullOrEmpty(translation))
 			{

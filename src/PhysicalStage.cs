@@ -46,7 +46,7 @@ public class PhysicalStage : MonoBehaviour
 
         // Total entrance time is spread over all tiles; with 4x5 tiles and 0.5s, each step adds
         // 0.025s.
-        var entranceDelaySum = stageEntranceTime / stageData.tiles.Length;
+        var entranceDelayStep = stageEntranceTime / stageData.tiles.Length;
         var x = stageData.tiles.GetLength(0);
         var y = stageData.tiles.GetLength(1);
         // Set from the row's parity at each row start and flipped once per tile, so colours form a
@@ -77,7 +77,7 @@ public class PhysicalStage : MonoBehaviour
 
                 // Delay grows column by column, i*y + j, so tile (x-1, y-1) gets the largest delay
                 // and the wait below covers every tile.
-                cornerDelay = entranceDelaySum * (i * stageData.tiles.GetLength(1) + j);
+                cornerDelay = entranceDelayStep * (i * stageData.tiles.GetLength(1) + j);
                 newTile.RunEntranceAnimation(cornerDelay);
 
                 // Only border tiles get an outline.

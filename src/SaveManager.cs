@@ -70,16 +70,16 @@ public class SaveManager : MonoBehaviour
             stageIndex = forceStageIndex;
         }
 
-        GridIdleGame.StageData gameData = null;
+        GridIdleGame.StageData stageData = null;
         var dataPath = Path.Combine(Application.streamingAssetsPath, "stages", stageIndex + ".txt");
         // A missing stage file passes null stage data to the callback.
         if (File.Exists(dataPath))
         {
-            gameData = Newtonsoft.Json.JsonConvert.DeserializeObject<GridIdleGame.StageData>(
+            stageData = Newtonsoft.Json.JsonConvert.DeserializeObject<GridIdleGame.StageData>(
                 File.ReadAllText(dataPath));
         }
 
-        onLoadComplete?.Invoke(save, gameData, isNewFile);
+        onLoadComplete?.Invoke(save, stageData, isNewFile);
     }
 
     public IdleGameSave CreateNewSave()

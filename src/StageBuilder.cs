@@ -331,8 +331,8 @@ public class StageBuilder : MonoBehaviour
 
         // The field text names the file under StreamingAssets/stages: "4" writes stages/4.txt.
         // File.WriteAllText throws if that folder is missing.
-        string filePath = _stageIndexInputField.text.ToString() + ".txt";
-        File.WriteAllText(Path.Combine(Application.streamingAssetsPath, "stages", filePath), JsonConvert.SerializeObject(stageStateData));
+        string fileName = _stageIndexInputField.text.ToString() + ".txt";
+        File.WriteAllText(Path.Combine(Application.streamingAssetsPath, "stages", fileName), JsonConvert.SerializeObject(stageStateData));
     }
 
     public void LoadCurrentStage()

@@ -256,10 +256,10 @@ public class StoreManager : MonoBehaviour
             UpdateLayout_Internal(xform.GetChild(i));
 
         var layoutGroups = xform.GetComponents<LayoutGroup>();
-        foreach (var parent in layoutGroups)
+        foreach (var layoutGroup in layoutGroups)
         {
-            parent.CalculateLayoutInputVertical();
-            parent.CalculateLayoutInputHorizontal();
+            layoutGroup.CalculateLayoutInputVertical();
+            layoutGroup.CalculateLayoutInputHorizontal();
         }
 
         var selfFitters = xform.GetComponents<ContentSizeFitter>();
