@@ -173,7 +173,7 @@ public class Character : GridObject
             _spriteAnimator.Play(animationName);
             yield return null;
         }
-        while ((_spriteAnimator.GetCurrentAnimatorClipInfo(0)[0].clip).name != "Worker_" + animationName && isRotating);
+        while (_spriteAnimator.GetCurrentAnimatorClipInfo(0)[0].clip.name != "Worker_" + animationName && isRotating);
     }
 
     private void PlayIdleAnimation()
@@ -182,7 +182,7 @@ public class Character : GridObject
 
         // Resets rotation and scale left by walk or rotate tweens so the idle pose starts neutral.
         _spriteAnimator.transform.localEulerAngles = Vector3.zero;
-        transform.transform.localScale = Vector3.one;
+        transform.localScale = Vector3.one;
 
         _spriteAnimator.Play("idle" + GetDirectionString());
 

@@ -735,7 +735,7 @@ public class GridIdleGame : MonoBehaviour {
         }
 
         //Create instance in scene
-        GridObject itemInstance = Instantiate(_buildableObjectsByID[(characterData as CharacterData).collectablesBeingHeld[inventorySlotIndex].id]);
+        GridObject itemInstance = Instantiate(_buildableObjectsByID[characterData.collectablesBeingHeld[inventorySlotIndex].id]);
 
         var currentTile = physicalStage.tiles[characterPos.x, characterPos.y];
         Character character = currentTile.character.GetComponent<Character>();
@@ -898,12 +898,12 @@ public class GridIdleGame : MonoBehaviour {
         newTile.collectableData = null;
         characterData.collectablesBeingHeld.Add(collectable);
         character.NotifyItemsChange();
-        ((physicalStage.tiles[newPosition.x, newPosition.y].collectable) as CollectableGridItem).Collect();
+        (physicalStage.tiles[newPosition.x, newPosition.y].collectable as CollectableGridItem).Collect();
         physicalStage.RemoveCollectable(newPosition, false);
 
         // The event name uses the zero-based index, e.g. index 0 gives "worker0CollectedAnItem",
         // unlike the one-based worker file names.
-        _eventMessenger.InvokeEvent("worker" + (characterIndex) + "CollectedAnItem");
+        _eventMessenger.InvokeEvent("worker" + characterIndex + "CollectedAnItem");
     }
 
     void TurnRight(int characterIndex) {

@@ -331,7 +331,7 @@ public class StageBuilder : MonoBehaviour
 
         // The field text names the file under StreamingAssets/stages: "4" writes stages/4.txt.
         // File.WriteAllText throws if that folder is missing.
-        string fileName = _stageIndexInputField.text.ToString() + ".txt";
+        string fileName = _stageIndexInputField.text + ".txt";
         File.WriteAllText(Path.Combine(Application.streamingAssetsPath, "stages", fileName), JsonConvert.SerializeObject(stageStateData));
     }
 

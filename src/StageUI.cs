@@ -69,7 +69,7 @@ public class StageUI : MonoBehaviour
     private UpgradeUI CreateUpgradeUI(int upgradeIndex, UpgradeDataObjectBase upgradeUIData, IdleGameSave gameSave, RectTransform parent, Action<UpgradeUI, int> onPurchase)
     {
         UpgradeUI upgradeUI = Instantiate(_upgradeUIPrefab, parent);
-        upgradeUI.Initialize(upgradeIndex == 0 ? true : false, upgradeUIData, gameSave, _ => {
+        upgradeUI.Initialize(upgradeIndex == 0, upgradeUIData, gameSave, _ => {
             onPurchase(upgradeUI, upgradeIndex);
         }, _localizationManager);
         return upgradeUI;

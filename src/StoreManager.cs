@@ -255,15 +255,13 @@ public class StoreManager : MonoBehaviour
         for (int i = 0; i < xform.childCount; ++i)
             UpdateLayout_Internal(xform.GetChild(i));
 
-        var layoutGroups = xform.GetComponents<LayoutGroup>();
-        foreach (var layoutGroup in layoutGroups)
+        foreach (var layoutGroup in xform.GetComponents<LayoutGroup>())
         {
             layoutGroup.CalculateLayoutInputVertical();
             layoutGroup.CalculateLayoutInputHorizontal();
         }
 
-        var selfFitters = xform.GetComponents<ContentSizeFitter>();
-        foreach (var fitter in selfFitters)
+        foreach (var fitter in xform.GetComponents<ContentSizeFitter>())
         {
             fitter.SetLayoutVertical();
             fitter.SetLayoutHorizontal();

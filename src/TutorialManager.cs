@@ -31,7 +31,7 @@ public class TutorialManager : MonoBehaviour
             return;
         }
 
-        Destroy(_tutorialMarkers[tilePosition].gameObject);
+        Destroy(_tutorialMarkers[tilePosition]);
         _tutorialMarkers.Remove(tilePosition);
     }
 
@@ -39,7 +39,7 @@ public class TutorialManager : MonoBehaviour
     {
         foreach (KeyValuePair<Vector2Int, GameObject> tutorialMarkerEntry in _tutorialMarkers)
         {
-            Destroy(tutorialMarkerEntry.Value.gameObject);
+            Destroy(tutorialMarkerEntry.Value);
         }
 
         // Clearing after the loop, not inside it, avoids modifying the dictionary while

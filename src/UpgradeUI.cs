@@ -175,6 +175,6 @@ public class UpgradeUI : MonoBehaviour
 
     public void ToggleTutorialMarker(bool enabled)
     {
-        _tutorialMarker.gameObject.SetActive(enabled);
+        _tutorialMarker.SetActive(enabled);
     }
 }
