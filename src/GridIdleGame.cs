@@ -474,7 +474,7 @@ public class GridIdleGame : MonoBehaviour {
     /// each other.
     /// </summary>
     IEnumerator SimulateStep() {
-        //Queueue actions
+        //Queue actions
         foreach (var stepProcessor in _stepProcessors) {
             stepProcessor.BeforeWorkerPrepareStep();
         }

@@ -458,7 +458,7 @@ public class JintGameRunner : MonoBehaviour
 			// Registration above has to happen before Start, or the script could call a function
 			// the engine doesn't know.
 			scriptThread.thread.Start();
-			// running scripts puts the game in an "AllowFunctionCommandsToReturn" loop where the thread will wait for the game to re-start the thread, so that the game can only get one command from each thread per frame
+			// running scripts puts the game in an "AllowCommandsToReturn" loop where the thread will wait for the game to re-start the thread, so that the game can only get one command from each thread per frame
 			
 		}
 		

@@ -2,8 +2,7 @@ using System;
 using UnityEngine;
 
 /// <summary>
-/// Base for purchasable upgrades. Every subclass shown calls base.Unlock before applying its
-/// effect.
+/// Base for purchasable upgrades. Every subclass calls base.Unlock before applying its effect.
 /// </summary>
 public abstract class UpgradeDataObjectBase : ScriptableObject
 {
